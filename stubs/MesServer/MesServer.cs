@@ -51,7 +51,7 @@ namespace Stubs
             _Client?.Close();
         }
 
-        public static int Check(string message)
+        private static int Check(string message)
         {
             try
             {
