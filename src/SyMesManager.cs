@@ -3,6 +3,7 @@ using ChahoFW.Comm.Tcp;
 using Hermes.Data;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -25,7 +26,15 @@ namespace Hermes.Mes
         internal ChahoFW.Comm.Tcp.TcpClient Client { get; set; }
         internal DispatcherTimer ReadTimer { get; set; }
 
-        protected readonly Dictionary<long, string> SendingQueue = new Dictionary<long, string>();
+        /// <summary>
+        /// Reports add to the queue from their callers' threads while the timer tick sends from it.
+        /// </summary>
+        protected readonly ConcurrentDictionary<long, string> SendingQueue = new ConcurrentDictionary<long, string>();
+
+        /// <summary>
+        /// Lets one report at a time pick its id and queue it.
+        /// </summary>
+        private readonly System.Threading.SemaphoreSlim AddLock = new System.Threading.SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Guards against re-entry: the tick handler awaits, so the timer can fire again before the
@@ -62,7 +71,7 @@ namespace Hermes.Mes
                                 // marked complete to keep it from being reloaded forever.
                                 if (long.TryParse(item.Key, out long key))
                                 {
-                                    SendingQueue.Add(key, item.Value);
+                                    SendingQueue[key] = item.Value;
                                 }
                                 else
                                 {
@@ -124,7 +133,7 @@ namespace Hermes.Mes
                                 // Reads at most what is already available, up to the 1024-byte
                                 // buffer, and appends it until the reply terminator arrives.
                                 var totalbuf = new byte[1024];
-                                int offset = Client.Read(totalbuf, 0, cnt1);
+                                int offset = Client.Read(totalbuf, 0, Math.Min(cnt1, totalbuf.Length));
                                 read += Encoding.UTF8.GetString(totalbuf, 0, offset);
 
                                 MesStatus mstatus = null;
@@ -145,7 +154,7 @@ namespace Hermes.Mes
                                     // a Pass reply marks it complete in the database, so a
                                     // non-Pass reply is sent again only after the next reconnect
                                     // reloads it.
-                                    SendingQueue.Remove(key);
+                                    SendingQueue.TryRemove(key, out _);
 
                                     if (mstatus == null || mstatus.status != Status.Pass)
                                     {
@@ -414,13 +423,21 @@ namespace Hermes.Mes
         /// </summary>
         private async Task AddInfo(string message)
         {
-            long id = DateTime.Now.Ticks;
-            while (SendingQueue.ContainsKey(id))
+            await AddLock.WaitAsync();
+            try
             {
-                id++;
+                long id = DateTime.Now.Ticks;
+                while (SendingQueue.ContainsKey(id))
+                {
+                    id++;
+                }
+                await IoC.DataAccessor.SetMesInfo(id.ToString(), message);
+                SendingQueue[id] = message;
             }
-            await IoC.DataAccessor.SetMesInfo(id.ToString(), message);
-            SendingQueue.Add(id, message);
+            finally
+            {
+                AddLock.Release();
+            }
 
             Logger.DebugAndShow("[SyMes] Created Message: " + message);
         }
