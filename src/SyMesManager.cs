@@ -107,9 +107,8 @@ namespace Hermes.Mes
                         // The smallest key is the oldest message, since keys come from
                         // DateTime.Now.Ticks, so messages are sent in creation order.
                         var key = SendingQueue.Keys.Min();
-                        var cnt2 = SendingQueue.Count;
                         var stringSend = SendingQueue[key];
-                        Logger.Debug($"[Mes] -->{cnt2}: {stringSend}");
+                        Logger.Debug($"[Mes] -->{SendingQueue.Count}: {stringSend}");
                         var bytes = Encoding.UTF8.GetBytes(stringSend);
                         await Client.WriteAsync(bytes);
                         var starttime = DateTime.Now;
@@ -117,8 +116,8 @@ namespace Hermes.Mes
                         // Polls every 50 ms for up to 20 rounds, which is about 1 second plus read
                         // time, or until 10 seconds have passed. Running out of rounds leaves the
                         // message queued for a later tick without marking an error.
-                        int cnt3 = 20;
-                        while (cnt3-- > 0)
+                        int rounds = 20;
+                        while (rounds-- > 0)
                         {
                             if ((DateTime.Now - starttime).TotalSeconds > 10)
                             {
@@ -127,14 +126,14 @@ namespace Hermes.Mes
                                 break;
                             }
 
-                            int cnt1 = Client.Available;
-                            if (cnt1 > 0)
+                            int available = Client.Available;
+                            if (available > 0)
                             {
                                 // Reads at most what is already available, up to the 1024-byte
                                 // buffer, and appends it until the reply terminator arrives.
-                                var totalbuf = new byte[1024];
-                                int offset = Client.Read(totalbuf, 0, Math.Min(cnt1, totalbuf.Length));
-                                read += Encoding.UTF8.GetString(totalbuf, 0, offset);
+                                var buffer = new byte[1024];
+                                int count = Client.Read(buffer, 0, Math.Min(available, buffer.Length));
+                                read += Encoding.UTF8.GetString(buffer, 0, count);
 
                                 MesStatus mstatus = null;
                                 if (read.Contains(Ending))
@@ -205,15 +204,15 @@ namespace Hermes.Mes
             _DisConnect();
             try
             {
-                var di = IoC.ConfigMgr.TeDef.Mes;
-                if (di == null || !IPAddress.TryParse(di.IP, out IPAddress ip) || di.Port <= 0)
+                var mes = IoC.ConfigMgr.TeDef.Mes;
+                if (mes == null || !IPAddress.TryParse(mes.IP, out IPAddress ip) || mes.Port <= 0)
                 {
                     return false;
                 }
                 Client = new ChahoFW.Comm.Tcp.TcpClient
                 {
                     RemoteAddress = ip,
-                    RemotePort = di.Port,
+                    RemotePort = mes.Port,
                     SocketSendTimeout = TimeSpan.FromMilliseconds(3000),
                     SocketReceiveTimeout = TimeSpan.Zero,
                     SocketSendBufferSize = 1024 * 64,
@@ -221,7 +220,7 @@ namespace Hermes.Mes
                 };
                 Client.Connect();
 
-                Logger.Debug($"[Mes] Connected to {di.IP}:{di.Port}");
+                Logger.Debug($"[Mes] Connected to {mes.IP}:{mes.Port}");
                 IsConnected = true;
                 TryCount = 0;
                 ReadTimer.Interval = TimeSpan.FromSeconds(3);
