@@ -170,13 +170,13 @@ namespace Hermes.Mes
                 catch (Exception er)
                 {
                     iserror = true;
-                    Logger.Error($"[Mes] Except when send message1", er);
+                    Logger.Error("[Mes] Except when send message1", er);
                 }
             }
             catch (Exception er)
             {
                 iserror = true;
-                Logger.Error($"[Mes] Except when send message2", er);
+                Logger.Error("[Mes] Except when send message2", er);
             }
 
             // Any exception, timeout or unparseable reply drops the connection. The next tick then
