@@ -60,7 +60,8 @@ namespace Hermes.Mes
 
     /// <summary>
     /// The only constructor takes the status, so Json.NET fills it through that parameter. A reply
-    /// whose status is not one of the enum values fails to deserialize and is treated as an error.
+    /// whose status is a name that is not one of the enum's fails to deserialize and is treated as an
+    /// error; a number that is not one of its values parses, and counts as a reply other than Pass.
     /// </summary>
     public class MesStatus
     {
